@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Welravia.Web.Utils;
 
 public class modules_UserControls_online_model_global_export : BasePage, System.Web.SessionState.IRequiresSessionState
 {
