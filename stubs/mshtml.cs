@@ -2,6 +2,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using HtmlAgilityPack;
 
@@ -53,13 +54,10 @@ namespace mshtml
     class HTMLElement : IHTMLElement
     {
         readonly HtmlNode node;
-        // What stands in the element's place in its document: the element, or what its outerHTML was set to.
-        List<HtmlNode> place;
 
         public HTMLElement(HtmlNode node)
         {
             this.node = node;
-            place = new List<HtmlNode> { node };
         }
 
         public object all
@@ -75,15 +73,14 @@ namespace mshtml
         public string outerHTML
         {
             get { return node.OuterHtml; }
+            // As in mshtml, an element that its outerHTML has taken out of the document has no place left to set.
             set
             {
+                if (node.ParentNode == null) throw new COMException("The element has no parent: its outerHTML can't be set.");
                 HtmlDocument fragment = new HtmlDocument();
                 fragment.LoadHtml(value);
-                List<HtmlNode> replacement = fragment.DocumentNode.ChildNodes.ToList();
-                HtmlNode parent = place[0].ParentNode;
-                foreach (HtmlNode n in replacement) parent.InsertBefore(n, place[0]);
-                foreach (HtmlNode n in place) parent.RemoveChild(n);
-                place = replacement;
+                foreach (HtmlNode n in fragment.DocumentNode.ChildNodes.ToList()) node.ParentNode.InsertBefore(n, node);
+                node.Remove();
             }
         }
 

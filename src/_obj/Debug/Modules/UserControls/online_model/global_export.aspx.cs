@@ -65,7 +65,7 @@ public class modules_UserControls_online_model_global_export : BasePage, System.
                     strText = strText.Replace("'lucida sans unicode'", "lucida sans unicode");
                     byte[] byteArray = System.Text.Encoding.UTF8.GetBytes(strText);
                     MemoryStream stream = new MemoryStream(byteArray);
-                    string filePath = fileUploadPath + key + ".png";
+                    string filePath = fileUploadPath + Path.GetFileName(key) + ".png";
                     Svg.SvgDocument svgDocument = Svg.SvgDocument.Open<Svg.SvgDocument>(stream);
                     if (File.Exists(filePath)) CUtils.DeleteFile(filePath);
                     svgDocument.Draw().Save(filePath);
@@ -80,7 +80,7 @@ public class modules_UserControls_online_model_global_export : BasePage, System.
                         templateFile = templateFile.Substring(1);
                     if (templateFile != "") templateFilePath += templateFile;
                     else templateFilePath += "ExportTemplate.docx";
-                    if (File.Exists(templateFilePath))
+                    if (File.Exists(templateFilePath) && Path.GetFullPath(templateFilePath).StartsWith(Path.GetFullPath(filePathBase)))
                     {
                         asposeDoc = new Aspose.Words.Document(templateFilePath);
                     }
@@ -129,7 +129,7 @@ public class modules_UserControls_online_model_global_export : BasePage, System.
                     doc.close();
                     mshtml.IHTMLElementCollection all = (mshtml.IHTMLElementCollection)doc.body.all;
                     mshtml.IHTMLElementCollection inputElements = (mshtml.IHTMLElementCollection)all.tags("input");
-                    foreach (mshtml.IHTMLElement ele in inputElements)
+                    foreach (mshtml.IHTMLElement ele in new List<mshtml.IHTMLElement>(System.Linq.Enumerable.Cast<mshtml.IHTMLElement>(inputElements)))
                     {
                         string name = Welravia.Library.Utils.CLibraryUtils.ForceString(ele.getAttribute("name", 0));
                         if (name == null || name == "") name = "";
@@ -137,10 +137,10 @@ public class modules_UserControls_online_model_global_export : BasePage, System.
                         {
                             double? widthImg = null;
                             double? heightImg = null;
-                            string imagePath = fileUploadPath + name + ".png";
+                            string imagePath = fileUploadPath + Path.GetFileName(name) + ".png";
                             double resizeFactor = Welravia.Library.Utils.CLibraryUtils.ForceDouble(ele.getAttribute("data-resize-factor", 0), -1);
                             if (resizeFactor < 0) resizeFactor = 1;
-                            if (resizeFactor > 0)
+                            if (resizeFactor > 0 && ele.style.visibility != "hidden")
                             {
                                 if (File.Exists(imagePath))
                                 {
@@ -178,7 +178,7 @@ public class modules_UserControls_online_model_global_export : BasePage, System.
                     doc2.close();
                     mshtml.IHTMLElementCollection all2 = (mshtml.IHTMLElementCollection)doc2.body.all;
                     mshtml.IHTMLElementCollection divElements = (mshtml.IHTMLElementCollection)all2.tags("div");
-                    foreach (mshtml.IHTMLElement ele in divElements)
+                    foreach (mshtml.IHTMLElement ele in new List<mshtml.IHTMLElement>(System.Linq.Enumerable.Cast<mshtml.IHTMLElement>(divElements)))
                     {
                         if (ele.style.display == "none")
                             ele.outerHTML = "";
@@ -204,7 +204,7 @@ public class modules_UserControls_online_model_global_export : BasePage, System.
 
                 if (key.StartsWith("Base64_HiddenChart") || key.StartsWith("Base64_Image"))
                 {
-                    imageFilePath = string.Format("{0}{1}.png", fileUploadPath, key);
+                    imageFilePath = string.Format("{0}{1}.png", fileUploadPath, Path.GetFileName(key));
                     byte[] bytes = Convert.FromBase64String(this.Request.Form[key].Replace("data:image/png;base64,", "").Trim());
                     using (MemoryStream ms = new MemoryStream(bytes))
                     {
