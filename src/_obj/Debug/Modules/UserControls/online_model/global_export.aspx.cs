@@ -146,20 +146,20 @@ public class modules_UserControls_online_model_global_export : BasePage, System.
                                 {
                                     using (System.Drawing.Image image = System.Drawing.Image.FromFile(imagePath))
                                     {
-                                        widthImg = (double)image.Width;
-                                        heightImg = (double)image.Height;
+                                        widthImg = image.Width;
+                                        heightImg = image.Height;
                                     }
                                 }
-                                if (widthImg != null && widthImg != null && heightImg != null && heightImg != null)
+                                if (widthImg != null && heightImg != null)
                                 {
-                                    double ratioImg = (double)widthImg / ((double)heightImg * 1.0);
-                                    if (widthImg > documentWidth && (double)widthImg != null)
+                                    double ratioImg = (double)widthImg / (double)heightImg;
+                                    if (widthImg > documentWidth)
                                     {
                                         widthImg = documentWidth;
-                                        heightImg = (double)widthImg / ratioImg;
+                                        heightImg = widthImg / ratioImg;
                                     }
-                                    widthImg = (double)widthImg * resizeFactor;
-                                    heightImg = (double)widthImg / ratioImg;
+                                    widthImg = widthImg * resizeFactor;
+                                    heightImg = widthImg / ratioImg;
                                 }
                                 else
                                 {
