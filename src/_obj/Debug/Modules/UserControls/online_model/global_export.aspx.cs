@@ -84,7 +84,7 @@ public class modules_UserControls_online_model_global_export : BasePage, System.
                     {
                         asposeDoc = new Aspose.Words.Document(templateFilePath);
                     }
-                    if (object.ReferenceEquals(asposeDoc, null))
+                    if (asposeDoc == null)
                         asposeDoc = new Aspose.Words.Document();
                     double documentWidth = 0;
                     foreach (Aspose.Words.Section section in asposeDoc)
@@ -220,7 +220,7 @@ public class modules_UserControls_online_model_global_export : BasePage, System.
                 Response.Buffer = true;
                 Response.ClearContent();
                 Response.AddHeader("Content-Type", strExportMIMEType);
-                Response.AddHeader("Content-Disposition", inline ? "inline" : string.Format("attachment; filename=\"{0}\";", (disablePathExportName == true ? "" : fileUploadPath) + strFileName));
+                Response.AddHeader("Content-Disposition", inline ? "inline" : string.Format("attachment; filename=\"{0}\";", (disablePathExportName ? "" : fileUploadPath) + strFileName));
                 Response.Flush();
                 if (File.Exists(fileUploadPath + strFileName)) Response.WriteFile(fileUploadPath + strFileName);
                 Response.Flush();
