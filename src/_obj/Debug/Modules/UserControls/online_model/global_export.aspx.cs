@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Welravia.Web.Utils;
 
 public class modules_UserControls_online_model_global_export : BasePage, System.Web.SessionState.IRequiresSessionState
@@ -129,7 +130,7 @@ public class modules_UserControls_online_model_global_export : BasePage, System.
                     doc.close();
                     mshtml.IHTMLElementCollection all = (mshtml.IHTMLElementCollection)doc.body.all;
                     mshtml.IHTMLElementCollection inputElements = (mshtml.IHTMLElementCollection)all.tags("input");
-                    foreach (mshtml.IHTMLElement ele in new List<mshtml.IHTMLElement>(System.Linq.Enumerable.Cast<mshtml.IHTMLElement>(inputElements)))
+                    foreach (mshtml.IHTMLElement ele in inputElements.Cast<mshtml.IHTMLElement>().ToList())
                     {
                         string name = Welravia.Library.Utils.CLibraryUtils.ForceString(ele.getAttribute("name", 0));
                         if (name == null || name == "") name = "";
@@ -178,7 +179,7 @@ public class modules_UserControls_online_model_global_export : BasePage, System.
                     doc2.close();
                     mshtml.IHTMLElementCollection all2 = (mshtml.IHTMLElementCollection)doc2.body.all;
                     mshtml.IHTMLElementCollection divElements = (mshtml.IHTMLElementCollection)all2.tags("div");
-                    foreach (mshtml.IHTMLElement ele in new List<mshtml.IHTMLElement>(System.Linq.Enumerable.Cast<mshtml.IHTMLElement>(divElements)))
+                    foreach (mshtml.IHTMLElement ele in divElements.Cast<mshtml.IHTMLElement>().ToList())
                     {
                         if (ele.style.display == "none")
                             ele.outerHTML = "";
